@@ -142,7 +142,7 @@ internal static class Setup {
     }
 
     static void Raccourci(string lnk) {
-        Type t = Type.GetTypeFromProgID("WScript.Shell");
+        Type t = Type.GetType("WScript.Shell, WScript") ?? Type.GetTypeFromProgID("WScript.Shell");
         object shell = Activator.CreateInstance(t);
         object sc = t.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { lnk });
         Type sct = sc.GetType();
