@@ -4,6 +4,6 @@ using System;
 
 internal static class IxtaNo {
     static void Main() {
-        Console.WriteLine("IxtaNo démarré dans " + Environment.CurrentDirectory);
+        Console.WriteLine("IxtaNo : " + Environment.CurrentDirectory);
     }
 }

@@ -49,7 +49,7 @@ fenetre() {
     sortie=$(lance xvfb-run -a mono "$racine/build/IxtaNo-Setup.exe" 2> /dev/null)
     attendu test $? = 0 || return 1
     attendu test -f "$P/IxtaNo.exe" -a -f "$P/desinstaller.cmd" || return 1
-    attendu test "$sortie" = "IxtaNo démarré dans $P"
+    attendu test "$sortie" = "IxtaNo : $P"
 }
 
 for cas in silencieux archive fenetre; do
