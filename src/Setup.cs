@@ -89,10 +89,9 @@ internal static class Setup {
             foreach (var entree in zip.Entries) {
                 n++;
                 string nom = entree.FullName.Replace('\\', '/');
-                int pos = nom.IndexOf('/');
-                // Drops everything up to the first slash, so "IxtaNo/bin/a.dll" becomes
-                // "bin/a.dll"; a top-level "a.dll" has no slash and keeps its name.
-                if (pos >= 0) nom = nom.Substring(pos + 1);
+                // Drops only the "IxtaNo/" wrapper, so "IxtaNo/bin/a.dll" becomes "bin/a.dll";
+                // "bin/a.dll" and a top-level "a.dll" keep their names.
+                if (nom.StartsWith("IxtaNo/", StringComparison.OrdinalIgnoreCase)) nom = nom.Substring("IxtaNo/".Length);
                 // Skips folder entries, including the bare wrapper folder that becomes empty once
                 // stripped.
                 if (nom == "" || nom.EndsWith("/")) continue;

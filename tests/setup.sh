@@ -31,16 +31,16 @@ silencieux() {
     attendu lance mono "$racine/build/IxtaNo-Setup.exe" /S
 }
 
-# An entry that leaves the install folder through a sibling "IxtaNo2" aborts the install, after the
-# entries before it are unpacked.
+# A bundle without the "IxtaNo/" wrapper keeps its subfolders. An entry that leaves the install folder
+# through a sibling "IxtaNo2" aborts the install, after the entries before it are unpacked.
 archive() {
-    mkdir paquet && echo lisez > paquet/lisezmoi.txt && echo x > 'paquet/IxtaNo\..\IxtaNo2\x'
-    (cd paquet && zip -q ../autre.zip lisezmoi.txt 'IxtaNo\..\IxtaNo2\x') || return 1
+    mkdir -p paquet/doc && echo lisez > paquet/lisezmoi.txt && echo guide > paquet/doc/guide.txt && echo x > 'paquet/IxtaNo\..\IxtaNo2\x'
+    (cd paquet && zip -q ../autre.zip lisezmoi.txt doc/guide.txt 'IxtaNo\..\IxtaNo2\x') || return 1
     make -s -C "$racine" BUNDLE="$PWD/autre.zip" SETUP="$PWD/IxtaNo-Setup.exe" "$PWD/IxtaNo-Setup.exe" > /dev/null || return 1
     lance mono ./IxtaNo-Setup.exe /S 2> erreur
     attendu test $? = 1 || return 1
     attendu grep -qx 'Archive invalide.' erreur || return 1
-    attendu test -f "$P/lisezmoi.txt" || return 1
+    attendu test -f "$P/lisezmoi.txt" -a -f "$P/doc/guide.txt" || return 1
     attendu test -z "$(find "$H" -name x)"
 }
 
